@@ -496,7 +496,7 @@ namespace SDCardView
                 dlg.AddExtension = true;
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
-                    mp4Maker = new MediaFileMaker(dlg.FileName, new TimeSpan(0, 0, 5));
+                    mp4Maker = new MediaFileMakerFFmpeg(dlg.FileName, new TimeSpan(0, 0, 5), true);
                     // An I-frame is requested before export starts, presumably so the file begins
                     // on a frame that decodes on its own.
                     imageStream.RequestIFrameNext();
