@@ -301,6 +301,12 @@ namespace SDCardView
                 // used in their place.
                 jpgStream.Write(outputStream.ToArray(), 2, outputStream.ToArray().Length - 2);
                 jpgStream.Seek(0, SeekOrigin.Begin);
+                if (mfm != null)
+                {
+                    jpgStream.CopyTo(mfm.TheStream);
+                    jpgStream.Seek(0, SeekOrigin.Begin);
+                    mfm.AddFrameTimestamp(frameTimeStamp);
+                }
                 if (bProduceBitmap)
                 {
                     Bitmap tempBmp = new Bitmap(jpgStream);

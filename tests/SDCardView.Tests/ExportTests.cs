@@ -9,10 +9,12 @@ namespace SDCardView.Tests
 {
     public class ExportTests
     {
-        [Fact]
-        public void PlayRangeIsExportedToAVideoFileFrameForFrame()
+        [Theory]
+        [InlineData("127.0.0.16", "--seconds 5")]
+        [InlineData("127.0.0.18", "--seconds 5 --jpeg")]
+        public void PlayRangeIsExportedToAVideoFileFrameForFrame(string address, string options)
         {
-            using (StandInCamera camera = new StandInCamera("127.0.0.16", "--seconds 5"))
+            using (StandInCamera camera = new StandInCamera(address, options))
             {
                 SDRecordPlayback play = new SDRecordPlayback(camera.Address);
                 NTPTime first, last;
