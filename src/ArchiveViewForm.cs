@@ -165,6 +165,7 @@ namespace SDCardView
                         {
                             MessageBox.Show("Failed to create firewall exception. Initial launch of app must be as administrator.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                             Close();
+                            return;
                         }
                         break;
                 }
@@ -173,6 +174,7 @@ namespace SDCardView
             {
                 MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Close();
+                return;
             }
 
             // The camera must answer before its card is read, because the span query and

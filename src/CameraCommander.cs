@@ -49,6 +49,10 @@ namespace SDCardView
             {
                 // Only WebException is caught; status carries its reason (timeout, connect
                 // failure, protocol error) and the empty string is returned.
+                if (e.Response != null)
+                {
+                    e.Response.Close();
+                }
                 status = e.Status;
                 return string.Empty;
             }
@@ -56,20 +60,25 @@ namespace SDCardView
             Stream inStream = httpResponse.GetResponseStream();
             StreamReader inStreamReader = new StreamReader(inStream);
             char[] sbuf = new char[512];
-            int numread = inStreamReader.Read(sbuf, 0, 512);
             StringBuilder sb = new StringBuilder();
             string s;
-            while (numread > 0)
+            try
             {
-                s = new string(sbuf, 0, numread);
-                sb.Append(s);
+                int numread = inStreamReader.Read(sbuf, 0, 512);
+                while (numread > 0)
+                {
+                    s = new string(sbuf, 0, numread);
+                    sb.Append(s);
 
-                numread = inStreamReader.Read(sbuf, 0, 512);
+                    numread = inStreamReader.Read(sbuf, 0, 512);
+                }
             }
-
-            inStream.Close();
-            inStreamReader.Close();
-            httpResponse.Close();
+            finally
+            {
+                inStream.Close();
+                inStreamReader.Close();
+                httpResponse.Close();
+            }
 
             status = WebExceptionStatus.Success;
             return sb.ToString();

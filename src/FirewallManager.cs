@@ -133,7 +133,6 @@ namespace SDCardView
         public static bool AuthorizeProgram(string name, string description, string path)
         {
             INetFwPolicy2 firewallPolicy = GetFwPolicy2();
-            firewallPolicy.Rules.Remove(name);  //This removes the rule if it exists, OK if it doesn't.
 
             //This line gets the firewall profile that's presently loaded (Public, Private, Etc)
             int allProfiles = firewallPolicy.CurrentProfileTypes;
@@ -157,7 +156,8 @@ namespace SDCardView
 
             try
             {
-                // Adding rules needs administrator rights; without them Add throws
+                firewallPolicy.Rules.Remove(name);  //This removes the rule if it exists, OK if it doesn't.
+                // Changing rules needs administrator rights; without them Remove or Add throws
                 // UnauthorizedAccessException, which returns false without a trace.
                 firewallPolicy.Rules.Add(rule);
             }

@@ -162,7 +162,7 @@ namespace SDCardView
             frameTimeStamp = DateTime.MinValue;
 
             ITftpTransfer transfer = tftpClient.Receive(requestString);
-            transfer.TransferMode = TftpTransferMode.netascii;
+            transfer.TransferMode = TftpTransferMode.octet;
             // Asks for 1450-byte blocks instead of the TFTP default of 512, provided the server
             // accepts the option.
             transfer.Options.Request("blksize", "1450");
@@ -175,9 +175,13 @@ namespace SDCardView
             transfer.Start(destinationStream);
             
             // Two-second limit: on timeout a blank width-by-height bitmap is returned, with an
-            // error message drawn only when Program.bShowErrors is set.
+            // error message drawn only when Program.bShowErrors is set. The late transfer is let
+            // go, so that its end does not end the next call's wait.
             if (!TransferFinishedEvent.WaitOne(2000))
             {
+                transfer.OnFinished -= new TftpEventHandler(transfer_OnFinished);
+                transfer.OnError -= new TftpErrorHandler(transfer_OnError);
+                TransferFinishedEvent.Reset();
                 Bitmap videoBmp = new Bitmap(width, height);
                 if (Program.bShowErrors) // Show errors
                 {
@@ -193,7 +197,7 @@ namespace SDCardView
             Rectangle imageRect;
             uint ntpTimeSeconds, ntpTimeFractionalSeconds;
 
-            byte[] trailer = transfer.LastBlock.Bytes;
+            byte[] trailer = transfer.LastBlock != null ? transfer.LastBlock.Bytes : null;
             // The trailer parser reads bytes up to index 93, so a last block shorter than 94 bytes
             // is treated as an unreadable frame.
             if (trailer == null || trailer.Length < 94)
@@ -286,7 +290,7 @@ namespace SDCardView
                         decoder.Start(true);
                         if (decoder.DecodeNext(headerDataStream.ToArray(), ref outBmp) != 0)
                         {
-                            Bitmap theBmp = new Bitmap(width, imgHeight);
+                            Bitmap theBmp = new Bitmap(width, height);
                             if (Program.bShowErrors) // Show errors
                             {
                                 WriteTextOnImage(theBmp, "Error: MPEG4 Decoding Error!");
@@ -456,30 +460,37 @@ namespace SDCardView
 
         protected void WriteTimeTextOnImage(Bitmap image, NTPTime ntpTime)
         {
-            Graphics g = Graphics.FromImage(image);
-            g.SmoothingMode = SmoothingMode.AntiAlias;
+            using (Graphics g = Graphics.FromImage(image))
+            using (Font stringFont = new Font("Arial", image.Height / 25.0f, FontStyle.Regular))
+            using (SolidBrush brush = new SolidBrush(Color.LightGreen))
+            {
+                g.SmoothingMode = SmoothingMode.AntiAlias;
 
-            DateTime ts = DateTimeUtility.GetTimeFromNTP(ntpTime);
+                DateTime ts = DateTimeUtility.GetTimeFromNTP(ntpTime);
 
-            // Shown in local time on a 12-hour clock with milliseconds; the font size is a 25th of
-            // the image height, 19.2 for a 480-pixel frame.
-            g.DrawString(ts.ToLocalTime().ToString("MM/dd/yy hh:mm:ss.fff tt"), 
-                        new Font("Arial", image.Height / 25.0f, FontStyle.Regular),
-                        new SolidBrush(Color.LightGreen),
-                        new Point(5, 5));
+                // Shown in local time on a 12-hour clock with milliseconds; the font size is a 25th of
+                // the image height, 19.2 for a 480-pixel frame.
+                g.DrawString(ts.ToLocalTime().ToString("MM/dd/yy hh:mm:ss.fff tt"), 
+                            stringFont,
+                            brush,
+                            new Point(5, 5));
+            }
         }
 
         protected void WriteTextOnImage(Bitmap image, string textToWrite)
         {
-            Graphics g = Graphics.FromImage(image);
-            g.SmoothingMode = SmoothingMode.AntiAlias;
-            Font stringFont = new Font("Courier New", 40, FontStyle.Bold);
-            SizeF measureSize = g.MeasureString(textToWrite, stringFont);
+            using (Graphics g = Graphics.FromImage(image))
+            using (Font stringFont = new Font("Courier New", 40, FontStyle.Bold))
+            using (SolidBrush brush = new SolidBrush(Color.Red))
+            {
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                SizeF measureSize = g.MeasureString(textToWrite, stringFont);
 
-            // Centres the text by subtracting half its measured size from the centre of the image.
-            PointF writePoint = new PointF(image.Width / 2.0f - measureSize.Width / 2.0f, image.Height / 2.0f - measureSize.Height / 2.0f);
+                // Centres the text by subtracting half its measured size from the centre of the image.
+                PointF writePoint = new PointF(image.Width / 2.0f - measureSize.Width / 2.0f, image.Height / 2.0f - measureSize.Height / 2.0f);
 
-            g.DrawString(textToWrite, stringFont, new SolidBrush(Color.Red), writePoint);
+                g.DrawString(textToWrite, stringFont, brush, writePoint);
+            }
         }
     }
 }

@@ -173,9 +173,12 @@ namespace SDCardView
             transfer.Start(outputStream);
 
             // The wait gives up after two seconds and returns a blank bitmap, but the frame is
-            // still reported as not the end of the stream.
+            // still reported as not the end of the stream. The late transfer is let go, so that
+            // its finish does not end the next call's wait.
             if (!TransferFinishedEvent.WaitOne(2000))
             {
+                transfer.OnFinished -= new TftpEventHandler(transfer_OnFinished);
+                TransferFinishedEvent.Reset();
                 Bitmap noFramebitmap = new Bitmap(width, height);
                 if ( Program.bShowErrors )
                 {
@@ -275,7 +278,7 @@ namespace SDCardView
                         if (decoder.DecodeNext(h264Stream.ToArray(), out tempBmp) != 0)
                         {
                             // Could not decode this 'frame'
-                            Bitmap noFramebitmap = new Bitmap(width, h);
+                            Bitmap noFramebitmap = new Bitmap(width, height);
                             if (Program.bShowErrors)
                             {
                                 WriteTextOnImage(noFramebitmap, "Error: MPEG4 Decoding Error!");
@@ -389,23 +392,30 @@ namespace SDCardView
 
         protected void WriteTimeTextOnImage(Bitmap image, NTPTime ntpTime)
         {
-            Graphics g = Graphics.FromImage(image);
-            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            DateTime dt = DateTimeUtility.GetTimeFromNTP(ntpTime);
-            // The font height scales with the frame: a 480-pixel-high frame gets a 19.2-point
-            // font. The time is converted from UTC to local time before drawing.
-            g.DrawString(dt.ToLocalTime().ToString("MM/dd/yy hh:mm:ss.fff tt"), new Font("Arial", image.Height / 25f, FontStyle.Regular), new SolidBrush(Color.LightGreen), new Point(5, 5));
+            using (Graphics g = Graphics.FromImage(image))
+            using (Font font = new Font("Arial", image.Height / 25f, FontStyle.Regular))
+            using (SolidBrush brush = new SolidBrush(Color.LightGreen))
+            {
+                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                DateTime dt = DateTimeUtility.GetTimeFromNTP(ntpTime);
+                // The font height scales with the frame: a 480-pixel-high frame gets a 19.2-point
+                // font. The time is converted from UTC to local time before drawing.
+                g.DrawString(dt.ToLocalTime().ToString("MM/dd/yy hh:mm:ss.fff tt"), font, brush, new Point(5, 5));
+            }
         }
 
         protected void WriteTextOnImage(Bitmap image, string textToWrite)
         {
-            Graphics g = Graphics.FromImage(image);
-            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            Font font = new Font("Courier New", 40, FontStyle.Bold);
-            SizeF messageSize = g.MeasureString(textToWrite, font);
-            // Centres the message in the frame.
-            PointF messageStart = new PointF(image.Width / 2f - messageSize.Width / 2, image.Height / 2f - messageSize.Height / 2);
-            g.DrawString(textToWrite, font, new SolidBrush(Color.Red), messageStart);
+            using (Graphics g = Graphics.FromImage(image))
+            using (Font font = new Font("Courier New", 40, FontStyle.Bold))
+            using (SolidBrush brush = new SolidBrush(Color.Red))
+            {
+                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                SizeF messageSize = g.MeasureString(textToWrite, font);
+                // Centres the message in the frame.
+                PointF messageStart = new PointF(image.Width / 2f - messageSize.Width / 2, image.Height / 2f - messageSize.Height / 2);
+                g.DrawString(textToWrite, font, brush, messageStart);
+            }
         }
     }
 

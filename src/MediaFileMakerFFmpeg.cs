@@ -25,15 +25,17 @@ namespace SDCardView
             // Placing -r before -i sets the rate for the input stream. Ultrafast with crf 18
             // trades file size for speed, yuv420p gives the widely supported pixel format, and -y
             // overwrites an existing output file.
-            info.Arguments = string.Format(" -r {0} -i \"{1}\" -preset ultrafast -crf 18 -pix_fmt yuv420p -y \"{2}\"", fps.ToString("F3"), inputVideo, isoFileName);
+            info.Arguments = string.Format(" -r {0} -i \"{1}\" -preset ultrafast -crf 18 -pix_fmt yuv420p -y \"{2}\"", fps.ToString("F3", System.Globalization.CultureInfo.InvariantCulture), inputVideo, isoFileName);
 
             info.CreateNoWindow = true;
             info.UseShellExecute = false;
             try
             {
-                Process proc = Process.Start(info);
-                // Blocking here means the tool has exited before the method returns.
-                proc.WaitForExit();
+                using (Process proc = Process.Start(info))
+                {
+                    // Blocking here means the tool has exited before the method returns.
+                    proc.WaitForExit();
+                }
             }
             catch (Exception e)
             {

@@ -24,15 +24,17 @@ namespace SDCardView
             info.FileName =  @"MP4Box.exe";
             // The rate is written with three decimals, so 29.97 becomes 29.970. Both paths are
             // quoted so that spaces in them survive.
-            info.Arguments = string.Format(" -fps {0} -add \"{1}\" \"{2}\"", fps.ToString("F3"), inputVideo, isoFileName);
+            info.Arguments = string.Format(" -fps {0} -add \"{1}\" \"{2}\"", fps.ToString("F3", System.Globalization.CultureInfo.InvariantCulture), inputVideo, isoFileName);
 
             info.CreateNoWindow = true;
             info.UseShellExecute = false;
             try
             {
-                Process proc = Process.Start(info);
-                // Blocking here means the tool has exited before the method returns.
-                proc.WaitForExit();
+                using (Process proc = Process.Start(info))
+                {
+                    // Blocking here means the tool has exited before the method returns.
+                    proc.WaitForExit();
+                }
             }
             catch (Exception e)
             {

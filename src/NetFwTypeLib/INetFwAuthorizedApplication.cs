@@ -60,6 +60,17 @@ namespace NetFwTypeLib {
             set;
         }
         
+        string RemoteAddresses {
+            [DispId(5)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+
+            [DispId(5)]
+            [param: In()]
+            [param: MarshalAs(UnmanagedType.BStr)]
+            set;
+        }
+        
         /// <summary>
         /// Members must keep this order, because a ComImport interface maps each accessor to a
         /// vtable slot by its declaration order.

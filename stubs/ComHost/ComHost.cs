@@ -117,6 +117,12 @@ namespace ComHost
         /// </summary>
         public void Add(INetFwAuthorizedApplication app)
         {
+            // COMHOST_STANDARD_USER set: the process counts as started without administrator
+            // rights, which may not change the list.
+            if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("COMHOST_STANDARD_USER")))
+            {
+                throw new UnauthorizedAccessException("Access is denied.");
+            }
             if (app == null || string.IsNullOrEmpty(app.ProcessImageFileName))
             {
                 throw new ArgumentException("The parameter is incorrect.", "app");
@@ -152,6 +158,7 @@ namespace ComHost
         public string ProcessImageFileName { get; set; }
         public NET_FW_IP_VERSION_ IpVersion { get; set; } = NET_FW_IP_VERSION_.NET_FW_IP_VERSION_ANY;
         public NET_FW_SCOPE_ Scope { get; set; } = NET_FW_SCOPE_.NET_FW_SCOPE_ALL;
+        public string RemoteAddresses { get; set; } = "*";
         public bool Enabled { get; set; } = true;
     }
 
