@@ -96,8 +96,8 @@ namespace SDCardView
         /// </summary>
         public bool GetPlaybackInterval(out NTPTime start, out NTPTime end)
         {
-            string temp = CameraCommander.SendCommandToCamera(ipAddress, "get?sd_playbackstamp");
-            NTPTime[] vals = CameraCommander.GetNtpValues(temp);
+            string reply = CameraCommander.SendCommandToCamera(ipAddress, "get?sd_playbackstamp");
+            NTPTime[] vals = CameraCommander.GetNtpValues(reply);
             start = end = new NTPTime(0, 0);
             if (vals.Length >= 1)
             {
@@ -115,8 +115,8 @@ namespace SDCardView
         }
         public bool GetStampSpan(out NTPTime earliest, out NTPTime latest)
         {
-            string temp = CameraCommander.SendCommandToCamera(ipAddress, "get?sd_stampspan");
-            NTPTime[] vals = CameraCommander.GetNtpValues(temp);
+            string reply = CameraCommander.SendCommandToCamera(ipAddress, "get?sd_stampspan");
+            NTPTime[] vals = CameraCommander.GetNtpValues(reply);
             earliest = vals.Length > 0 ? vals[0] : new NTPTime(0, 0);
             latest = vals.Length > 1 ? vals[1] : new NTPTime(0, 0);
             // Unlike GetPlaybackInterval, this returns true only when there are exactly two

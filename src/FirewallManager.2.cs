@@ -19,7 +19,7 @@ namespace SDCardView
         public static INetFwMgr WinFirewallManager()
         {
             Type t = Type.GetTypeFromCLSID(new Guid("{304CE942-6E39-40D8-943A-B913C40C9CD4}"));
-            return (Activator.CreateInstance(t) as INetFwMgr);
+            return Activator.CreateInstance(t) as INetFwMgr;
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace SDCardView
         public static bool AuthorizeProgram(string title, string path, NET_FW_SCOPE_ scope, NET_FW_IP_VERSION_ ipver)
         {
             Type t = Type.GetTypeFromProgID("HNetCfg.FwAuthorizedApplication");
-            INetFwAuthorizedApplication app = (Activator.CreateInstance(t) as INetFwAuthorizedApplication);
+            INetFwAuthorizedApplication app = Activator.CreateInstance(t) as INetFwAuthorizedApplication;
             app.Name = title;
             app.ProcessImageFileName = path;
             app.Scope = scope;
@@ -65,8 +65,8 @@ namespace SDCardView
             {
                 INetFwAuthorizedApplications apps = mgr.LocalPolicy.CurrentProfile.AuthorizedApplications;
                 apps.Add(app);
-                INetFwAuthorizedApplication t1 = apps.Item(app.ProcessImageFileName);
-                if (t1 == null)
+                INetFwAuthorizedApplication fwApp = apps.Item(app.ProcessImageFileName);
+                if (fwApp == null)
                 {
                     return false;
                 }

@@ -33,8 +33,8 @@ namespace SDCardView
 
         public bool GetPlaybackInterval(out NTPTime start, out NTPTime end)
         {
-            string command = CameraCommander.SendCommandToCamera(ipAddress, "get?sd_playbackstamp");
-            NTPTime[] vals = CameraCommander.GetNtpValues(command);
+            string reply = CameraCommander.SendCommandToCamera(ipAddress, "get?sd_playbackstamp");
+            NTPTime[] vals = CameraCommander.GetNtpValues(reply);
             // Both outputs start at zero, so a one-number reply leaves end at 0 while still
             // returning true; a reply with no numbers returns false.
             start = end = new NTPTime(0, 0);
@@ -55,8 +55,8 @@ namespace SDCardView
 
         public bool GetStampSpan(out NTPTime earliest, out NTPTime latest)
         {
-            string command = CameraCommander.SendCommandToCamera(ipAddress, "get?sd_stampspan");
-            NTPTime[] vals = CameraCommander.GetNtpValues(command);
+            string reply = CameraCommander.SendCommandToCamera(ipAddress, "get?sd_stampspan");
+            NTPTime[] vals = CameraCommander.GetNtpValues(reply);
             // Whatever values were parsed are passed out, but true requires exactly two, so one or
             // three numbers still fill the outputs and return false.
             earliest = vals.Length > 0 ? vals[0] : new NTPTime(0, 0);
