@@ -309,8 +309,7 @@ namespace SDCardView
                 }
                 else
                 {
-                    DateTime dateTimeLower = timeSliderPlayback.Minimum;
-                    frameTime = dateTimeLower.ToUniversalTime();
+                    frameTime = timeSliderPlayback.Minimum.ToUniversalTime();
                 }
             }
 

@@ -61,14 +61,12 @@ namespace SDCardView
             StreamReader inStreamReader = new StreamReader(inStream);
             char[] sbuf = new char[512];
             StringBuilder sb = new StringBuilder();
-            string s;
             try
             {
                 int numread = inStreamReader.Read(sbuf, 0, 512);
                 while (numread > 0)
                 {
-                    s = new string(sbuf, 0, numread);
-                    sb.Append(s);
+                    sb.Append(sbuf, 0, numread);
 
                     numread = inStreamReader.Read(sbuf, 0, 512);
                 }

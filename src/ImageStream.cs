@@ -257,7 +257,7 @@ namespace SDCardView
             if( (this.candr != null)  ? this.candr.IsMPEG4 : bIsMPEG ) // Is MPEG4
             {
                 // Convert to Bitmap
-                byte[] dataToDecode = H264Header.GetHeader((uint)imgWidth, (uint)imgHeight, bIsIFrame);
+                byte[] dataToDecode = H264Header.GetHeader(imgWidth, imgHeight, bIsIFrame);
                 byte[] decodeDelimiter = H264Header.GetDelimiter();
                 MemoryStream headerDataStream = new MemoryStream();
 
@@ -388,10 +388,10 @@ namespace SDCardView
             int y1;
             int x2;
             int y2;
-            x1 = (int)BitConverter.ToUInt16(data, 82);
-            y1 = (int)BitConverter.ToUInt16(data, 84);
-            x2 = (int)BitConverter.ToUInt16(data, 86);
-            y2 = (int)BitConverter.ToUInt16(data, 88);
+            x1 = BitConverter.ToUInt16(data, 82);
+            y1 = BitConverter.ToUInt16(data, 84);
+            x2 = BitConverter.ToUInt16(data, 86);
+            y2 = BitConverter.ToUInt16(data, 88);
             // The corners are x1,y1,x2,y2, so width is x2 - x1: bytes 05 00 at 86 with x1 of 0
             // give a width of 1280.
             imageRect = new Rectangle(x1, y1, x2 - x1, y2 - y1);

@@ -194,7 +194,7 @@ namespace SDCardView
             bool bIsMPEG;
             bool bIsHiRes;
             byte quality;
-            System.Drawing.Rectangle imageRect;
+            Rectangle imageRect;
             bool bIsIFrame;
             int imgScale;
             uint ntpTimeSeconds;
@@ -340,10 +340,10 @@ namespace SDCardView
         /// </summary>
         private void ParseImageTrailer(byte[] data, out bool bIsReset, out bool bIsLastFrame, out bool bIsMPEG, out bool bIsHiRes, out byte quality, out Rectangle imageRect, out bool bIsIFrame, out int imgScale, out uint ntpTimeSeconds, out uint ntpTimeSecFractional)
         {
-            bIsReset = (data[0] == 0 ? false : true);
+            bIsReset = data[0] != 0;
             bIsLastFrame = ((data[1] & 0x10) == 0x10);
             bIsMPEG = ((data[1] & 0x02) == 0x02);
-            bIsHiRes = (data[80] == 0 ? false : true);
+            bIsHiRes = data[80] != 0;
             quality = data[81];
             if (BitConverter.IsLittleEndian)
             {
@@ -359,7 +359,7 @@ namespace SDCardView
             // The trailer stores corners (l,t,r,b), so width is r-l. For example, l=0 and r=1280
             // give width 1280.
             imageRect = new Rectangle(l, t, r - l, b - t);
-            bIsIFrame = (data[92] == 0x01 ? true : false);
+            bIsIFrame = data[92] == 0x01;
             bool bImageIsPartOfFull = ((data[93] & 0x02) == 0x02);
             if (!bImageIsPartOfFull)
             {
