@@ -167,14 +167,13 @@ namespace SDCardView
         public static DateTime GetTimeFromNTP(NTPTime ntp)
         {
             DateTime dateTime = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            long tickResolution = 10000000L;
             // This evaluates to 2^32 / 10^7 = 429 after integer truncation, which is roughly the
             // number of fraction units in one 100 ns tick. For example, 0x80000000 (half a second)
             // / 429 gives 5,005,944 ticks, about 0.5006 s.
-            long fractionalResolution = 0x100000000L / tickResolution;
+            long fractionalResolution = 0x100000000L / TimeSpan.TicksPerSecond;
             // timeSeconds is widened to long before the multiply, so 32-bit seconds cannot
             // overflow.
-            long ticks = ntp.timeSeconds * tickResolution + (long)ntp.timeSecFractional / fractionalResolution;
+            long ticks = ntp.timeSeconds * TimeSpan.TicksPerSecond + ntp.timeSecFractional / fractionalResolution;
             TimeSpan time = new TimeSpan(ticks);
             return dateTime + time;
         }
@@ -182,14 +181,13 @@ namespace SDCardView
         {
             DateTime dateTime = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             TimeSpan span = time - dateTime;
-            long tickResolution = 10000000L;
-            long fractionalResolution = 0x100000000L/tickResolution;
+            long fractionalResolution = 0x100000000L/TimeSpan.TicksPerSecond;
             // Dates before 1900 or after 2036 do not fit in 32 bits, and the cast truncates them
             // without any error.
-            uint timeSeconds = (uint)(span.Ticks/tickResolution);
+            uint timeSeconds = (uint)(span.Ticks/TimeSpan.TicksPerSecond);
             // One tick is multiplied by 429, so 0.5 s (5,000,000 ticks) gives 2,145,000,000.
             // Converting the result back through GetTimeFromNTP returns the same tick count.
-            uint timeSecFractional = (uint)((span.Ticks % tickResolution) * fractionalResolution);
+            uint timeSecFractional = (uint)((span.Ticks % TimeSpan.TicksPerSecond) * fractionalResolution);
             return new NTPTime(timeSeconds, timeSecFractional);
         }
     }

@@ -14,18 +14,16 @@ namespace SDCardView
         public static DateTime GetTimeFromNTP(NTPTime ntp)
         {
             DateTime baseDateTime = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            long ticksPerSecond = 10 * 1000 * 1000;
             // Integer division gives 429 fraction units per tick (4294967296 / 10000000,
             // truncated).
-            long fractionMult = 0x100000000L / ticksPerSecond;
+            long fractionMult = 0x100000000L / TimeSpan.TicksPerSecond;
 
             // timeSeconds is widened to long before the multiply, so it cannot overflow; a
             // fraction of 4290000 adds 10000 ticks, one millisecond.
-            long ticksData = ntp.timeSeconds * ticksPerSecond + ntp.timeSecFractional / fractionMult;
+            long ticksData = ntp.timeSeconds * TimeSpan.TicksPerSecond + ntp.timeSecFractional / fractionMult;
             TimeSpan span = new TimeSpan(ticksData);
 
-            DateTime foo = baseDateTime + span;
-            return foo;
+            return baseDateTime + span;
         }
 
         public static NTPTime GetNTPFromTime(DateTime time)
@@ -36,17 +34,15 @@ namespace SDCardView
             // time is already UTC.
             TimeSpan span = time - baseDateTime;
 
-            long ticksPerSecond = 10 * 1000 * 1000;
-            long fractionMult = 0x100000000L / ticksPerSecond;
+            long fractionMult = 0x100000000L / TimeSpan.TicksPerSecond;
 
 
-            uint timeSeconds = (uint)(span.Ticks / ticksPerSecond);
+            uint timeSeconds = (uint)(span.Ticks / TimeSpan.TicksPerSecond);
             // The sub-second ticks are scaled back up by 429: half a second, 5000000 ticks, gives
             // a fraction of 2145000000.
-            uint timeSecFractional = (uint)((span.Ticks % ticksPerSecond) * fractionMult);
+            uint timeSecFractional = (uint)((span.Ticks % TimeSpan.TicksPerSecond) * fractionMult);
 
-            NTPTime ntp = new NTPTime(timeSeconds, timeSecFractional);
-            return ntp;
+            return new NTPTime(timeSeconds, timeSecFractional);
         }
     }
 }
